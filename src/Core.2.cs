@@ -145,7 +145,7 @@ public static class NetworkTests {
 	public static int Run(){
 		string dir=Path.Combine(Path.GetTempPath(),"mu-launcher-net-"+Guid.NewGuid().ToString("N"));
 		Directory.CreateDirectory(dir);
-		var uri=new Uri("https://files.example/assets/mu-hero.jpg");
+		var uri=new Uri(Environment.GetEnvironmentVariable("MU_NETWORK_TEST_URL")??"https://files.example/assets/mu-hero.jpg");
 		byte[] payload;
 		using(var client=new WebClient()){ payload=client.DownloadData(uri); }
 		// The expected entry comes from this first fetch, so the test assumes the server returns
