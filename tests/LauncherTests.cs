@@ -32,20 +32,21 @@ public static class LauncherTests {
 	static string Write(string name,string text){ string p=Path.Combine(temp,name); File.WriteAllText(p,text); return p; }
 	static string Folder(string name){ string p=Path.Combine(temp,name); Directory.CreateDirectory(p); return p; }
 	static T Find<T>(Form f,Func<T,bool> which) where T:Control { return f.Controls.OfType<T>().First(which); }
-	static Button Press(Form f,string text){ var b=Find<Button>(f,x=>x.Text==text); b.PerformClick(); return b; }
+	static void Press(Form f,string text){ Find<Button>(f,x=>x.Text==text).PerformClick(); }
 	static void Pump(Func<bool> until,string what){
 		var end=DateTime.UtcNow.AddSeconds(60);
 		while(!until()){ if(DateTime.UtcNow>end) throw new Exception("timeout: "+what+"; status "+status.Text); Application.DoEvents(); Thread.Sleep(5); }
 	}
 	/// <summary>
-	/// Opens the form as the program does; its Shown handler starts the first update.
+	/// Shows the form as the program does; its Shown handler starts the first update.
 	/// </summary>
-	static Launcher Open(params string[] args){
+	static Launcher Show(params string[] args){
 		var f=new Launcher(args);
 		status=Find<Label>(f,l=>l.Text=="Preparando o jogo automaticamente...");
-		f.Show(); Settle(f);
+		f.Show();
 		return f;
 	}
+	static Launcher Open(params string[] args){ var f=Show(args); Settle(f); return f; }
 	/// <summary>
 	/// Waits for the running update to end and returns its status line.
 	/// </summary>
@@ -173,10 +174,8 @@ public static class LauncherTests {
 		var big=new byte[24*1024*1024]; new Random(1).NextBytes(big);
 		Publish(Variant("big","Data/Big.bmd",big),1,"en");
 		string root=Folder("cancel"),part=Path.Combine(root,".mu-launcher/cache/"+Core.Hash(big)+".part");
-		var f=new Launcher(new[]{"--client",root});
+		var f=Show("--client",root);
 		try{
-			status=Find<Label>(f,l=>l.Text=="Preparando o jogo automaticamente...");
-			f.Show();
 			Pump(()=>status.Text.StartsWith("Data/Big.bmd "),"download");
 			Press(f,"CANCELAR");
 			Check(Settle(f)=="Cancelado. Downloads parciais preservados.",status.Text);
