@@ -108,8 +108,8 @@ public static class LauncherTests {
 		Check(Core.Plan(root,Served("en")).Count==0,"mu.devs restored");
 		Close(f);
 	}
-	// Job 3: a bad signature and an older sequence are refused and change nothing; so is an empty
-	// folder field.
+	// Job 3: a bad signature, a download that fails its hash and an older sequence are refused and
+	// change nothing; so is an empty folder field.
 	static void RefusedRelease(){
 		string root=Folder("refused");
 		var f=Open("--client",root);
@@ -120,6 +120,11 @@ public static class LauncherTests {
 			Press(f,"REPARAR ARQUIVOS");
 			Check(Settle(f)=="Nao foi possivel atualizar: Assinatura de release invalida.",status.Text);
 			Check(Snapshot(root)==before,"bad signature changed nothing");
+			Publish(Path.Combine(temp,"newer"),2,"en");
+			File.WriteAllText(Path.Combine(stubs,"run/www/blobs/"+Core.Hash(Encoding.UTF8.GetBytes("newer"))),"NEWER");
+			Press(f,"REPARAR ARQUIVOS");
+			Check(Settle(f)=="Nao foi possivel atualizar: Arquivo incompleto ou hash incorreto. Tente novamente.",status.Text);
+			Check(Snapshot(root)==before,"bad download changed nothing");
 			Publish(Path.Combine(temp,"newer"),2,"en");
 			Press(f,"REPARAR ARQUIVOS");
 			Check(Settle(f)==Pronto(1),status.Text);
