@@ -81,7 +81,7 @@ public class Launcher:Form {
  /// <summary>
  /// play is enabled here, then RefreshPrimary narrows it to verified, ready clients.
  /// </summary>
- void Busy(bool b){busy=b;update.Enabled=play.Enabled=language.Enabled=folder.Enabled=account.Enabled=resolution.Enabled=window.Enabled=remember.Enabled=browse.Enabled=!b;cancel.Enabled=b;if(!b)RefreshPrimary();}
+ void Busy(bool b){busy=b;update.Enabled=play.Enabled=language.Enabled=folder.Enabled=account.Enabled=resolution.Enabled=window.Enabled=remember.Enabled=browse.Enabled=!b;cancel.Enabled=b;if(!b)RefreshPrimary();Invalidate(new Rectangle(54,575,550,4));}
  /// <summary>
  /// The profile comes from release-profile.json beside the executable, or from the embedded copy
  /// when that file is absent. Either way its bytes must hash to the embedded constant, so any edit

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -95,6 +96,11 @@ public static class LauncherTests {
 		Check(Core.Plan(root,Served("en")).Count==0,"every manifest file matches");
 		Check(File.Exists(Path.Combine(root,"Data/Macro.txt"))&&File.ReadAllLines(Path.Combine(root,"LauncherOption.if")).Contains("DevModeIndex:3"),"player files seeded");
 		Check(Find<Button>(f,b=>b.Text=="JOGAR").Enabled,"JOGAR enabled");
+		for(int i=0;i<20;i++){ Application.DoEvents(); Thread.Sleep(10); }
+		using(var shot=new Bitmap(550,3)){
+			using(var g=Graphics.FromImage(shot)) g.CopyFromScreen(f.PointToScreen(new Point(54,575)),Point.Empty,shot.Size);
+			Check(Enumerable.Range(0,550).All(x=>shot.GetPixel(x,1).ToArgb()!=Color.FromArgb(212,177,107).ToArgb()),"busy bar gone from the screen");
+		}
 		Close(f);
 		using(var again=new Launcher(new string[0])) Check(Find<TextBox>(again,t=>t.AccessibleName=="Pasta do jogo").Text==root,"remembered folder");
 	}
