@@ -1,8 +1,4 @@
-using System.Windows.Forms;
-using System.Security;
-using System.Security.Cryptography;
 using System.Collections.Generic;
-using System.Web.Script.Serialization;
 
 public class Entry { public string path; public long size; public string sha256; }
 public class Manifest { public int schema; public long sequence; public string release; public string language; public Entry[] files; }
