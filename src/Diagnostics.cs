@@ -113,23 +113,23 @@ public static class Tests {
 			// repaired. Check(true) only counts this step.
 			Core.CheckRelease(root,new Manifest{sequence=2},new string('a',64));
 			Check(true,"same release repair");
-			string tmp2=Path.Combine(Path.GetTempPath(),"mu-clean-"+Guid.NewGuid().ToString("N"));
-			Core.PrepareRoot(tmp2);
-			Check(Directory.Exists(tmp2),"bootstrap creates folder");
+			string clean=Path.Combine(Path.GetTempPath(),"mu-clean-"+Guid.NewGuid().ToString("N"));
+			Core.PrepareRoot(clean);
+			Check(Directory.Exists(clean),"bootstrap creates folder");
 			// A second call on a folder this launcher created must succeed, through the
 			// install-root marker.
-			Core.PrepareRoot(tmp2);
-			Check(File.Exists(Core.SafePath(tmp2,".mu-launcher/install-root")),"bootstrap resumes own folder");
-			Core.Apply(tmp2,new List<Entry>(m2.files),cache);
-			Check(Core.Plan(tmp2,m2).Count==0,"clean install all files verified");
-			Core.Options(tmp2,3,true,"");
-			Check(File.Exists(Core.SafePath(tmp2,"LauncherOption.if")),"clean native defaults");
-			Core.SeedDefaults(tmp2);
-			Check(File.Exists(Core.SafePath(tmp2,"Data/Sound/Option.ini")),"default sound seeded");
-			File.WriteAllText(Core.SafePath(tmp2,"Data/Macro.txt"),"personal");
+			Core.PrepareRoot(clean);
+			Check(File.Exists(Core.SafePath(clean,".mu-launcher/install-root")),"bootstrap resumes own folder");
+			Core.Apply(clean,new List<Entry>(m2.files),cache);
+			Check(Core.Plan(clean,m2).Count==0,"clean install all files verified");
+			Core.Options(clean,3,true,"");
+			Check(File.Exists(Core.SafePath(clean,"LauncherOption.if")),"clean native defaults");
+			Core.SeedDefaults(clean);
+			Check(File.Exists(Core.SafePath(clean,"Data/Sound/Option.ini")),"default sound seeded");
+			File.WriteAllText(Core.SafePath(clean,"Data/Macro.txt"),"personal");
 			// Seeding again must not overwrite a file that already exists.
-			Core.SeedDefaults(tmp2);
-			Check(File.ReadAllText(Core.SafePath(tmp2,"Data/Macro.txt"))=="personal","personal defaults preserved");
+			Core.SeedDefaults(clean);
+			Check(File.ReadAllText(Core.SafePath(clean,"Data/Macro.txt"))=="personal","personal defaults preserved");
 			var unrelated=Path.Combine(Path.GetTempPath(),"mu-unrelated-"+Guid.NewGuid().ToString("N"));
 			Directory.CreateDirectory(unrelated);File.WriteAllText(Path.Combine(unrelated,"document.txt"),"keep");
 			// A folder holding unrelated files must not be adopted as an install root.

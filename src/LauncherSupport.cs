@@ -147,7 +147,7 @@ public static class LanguageChannel
         string releaseState=Core.SafePath(root,".mu-launcher/release-state.json");
         // The language release must also be at least as new as the installed client's release
         // state, when that file exists.
-        if(File.Exists(releaseState)){var ir=new JavaScriptSerializer().Deserialize<Core.ReleaseState>(File.ReadAllText(releaseState));if(m.sequence<ir.sequence)throw new Exception("Versão anterior ao cliente instalado.");}
+        if(File.Exists(releaseState)){var installed=new JavaScriptSerializer().Deserialize<Core.ReleaseState>(File.ReadAllText(releaseState));if(m.sequence<installed.sequence)throw new Exception("Versão anterior ao cliente instalado.");}
     }
     public static void SetSlotZero(string root)
     {
