@@ -159,8 +159,6 @@ public static class NetworkTests {
 		// after body bytes have been received, not merely before the GET starts.
 		bool cancelled=false;
 		using(var source=new CancellationTokenSource()){
-			// Cancelling from the progress callback stops the transfer after body bytes have
-			// arrived.
 			try{ Core.Download(uri,partial,entry,source.Token,s=>source.Cancel()); }
 			catch{ cancelled=true; }
 		}
